@@ -4,14 +4,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using BepInEx;
-using BepInEx.Bootstrap;
 using HarmonyLib;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
-using UnityEngine.Experimental.Rendering;
 using UnityEngine.Networking;
 using UnityEngine.UI;
-using Application = UnityEngine.Application;
 using Object = UnityEngine.Object;
 
 namespace BoomGoesTheDynamite

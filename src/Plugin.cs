@@ -864,7 +864,7 @@ namespace BoomGoesTheDynamite
         /// <summary>
         /// On destroy, a muted listener is restored so the game is not left silent.
         /// </summary>
-        private void OnDestroy() { if (flashMuted) AudioListener.volume = oldListenerVolume; if (aftermathTone != null) Destroy(aftermathTone.gameObject); harmony?.UnpatchSelf(); Instance = null; }
+        private void OnDestroy() { if (flashMuted) AudioListener.volume = oldListenerVolume; if (aftermathTone != null) Destroy(aftermathTone.gameObject); harmony?.UnpatchAll(Guid); Instance = null; }
         private bool windowReady;
         private GUIStyle titleStyle, boxStyle, buttonStyle, warningStyle;
         private bool flashActive, flashMuted;
