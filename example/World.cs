@@ -214,8 +214,11 @@ public sealed class World
         foreach (DeviceState device in Plugin.Instance.Devices)
         {
             var explosive = Object.FindObjectsByType<Explosive>().FirstOrDefault(e => e.GetComponent<NetworkObject>().ObjectId == device.objectId);
-            status.AppendLine($"Device: {(DeviceKind)device.kind} at {device.position}, deployed {device.deployed}, armed {device.armed}, activated {Plugin.Activated(explosive)}");
+            bool bubble = explosive?.transform.Find("MineDetectionBubble")?.GetComponent<Renderer>().enabled == true;
+            status.AppendLine($"Device: {(DeviceKind)device.kind} at {device.position}, deployed {device.deployed}, armed {device.armed}, activated {Plugin.Activated(explosive)}{(bubble ? ", detection bubble shown" : "")}");
         }
+        foreach (SuperBlastVisual blast in Object.FindObjectsByType<SuperBlastVisual>())
+            status.AppendLine(FormattableString.Invariant($"{blast.name} at {blast.transform.position}, {blast.transform.localScale.x:0.0} m across"));
         foreach (Creature creature in Object.FindObjectsByType<Creature>()) status.AppendLine($"{creature.name}: {creature.Hp} HP{(creature.IsDead ? ", dead" : "")}");
         foreach (Player player in Object.FindObjectsByType<Player>()) status.AppendLine($"{player.name}: {player.Vitals.Health} HP{(player.Dying.IsDead ? ", dead" : "")}");
         return status.ToString().TrimEnd();
