@@ -18,7 +18,7 @@ using Object = UnityEngine.Object;
 public sealed class World
 {
     public const float Frame = 1f / 30;
-    public static readonly Dictionary<string, ButtonControl> Keys = new()
+    static readonly Dictionary<string, ButtonControl> Keys = new()
     {
         ["f"] = Keyboard.current.fKey, ["e"] = Keyboard.current.eKey, ["escape"] = Keyboard.current.escapeKey, ["mouse1"] = Mouse.current.rightButton
     };
@@ -157,7 +157,7 @@ public sealed class World
         return creature;
     }
 
-    public static void Wait(float seconds)
+    static void Wait(float seconds)
     {
         for (int i = (int)Math.Round(seconds / Frame); i > 0; i--) Engine.Step(Frame);
     }
