@@ -119,6 +119,8 @@ namespace FishNet.Managing
         readonly NetworkManager manager;
         readonly List<Delegate> handlers = new();
         public bool Started { get; private set; }
+        /// <summary>What this process sent while no server runs in it, read back, for whoever plays the server.</summary>
+        public readonly List<object> Sent = new();
         /// <summary>This process's own connection to the server.</summary>
         public NetworkConnection Connection { get; }
         internal ClientManager(NetworkManager manager)
@@ -130,7 +132,12 @@ namespace FishNet.Managing
         public void StartConnection() => Started = true;
         public void RegisterBroadcast<T>(Action<T, Channel> handler) where T : struct, IBroadcast => handlers.Add(handler);
         public void UnregisterBroadcast<T>(Action<T, Channel> handler) where T : struct, IBroadcast => handlers.Remove(handler);
-        public void Broadcast<T>(T message, Channel channel = Channel.Reliable) where T : struct, IBroadcast => manager.ServerManager.Receive<T>(Connection, Serializer.Write(message), channel);
+        public void Broadcast<T>(T message, Channel channel = Channel.Reliable) where T : struct, IBroadcast
+        {
+            byte[] data = Serializer.Write(message);
+            if (manager.ServerManager.Started) manager.ServerManager.Receive<T>(Connection, data, channel);
+            else Sent.Add(Serializer.Read<T>(data));
+        }
 
         internal void Receive<T>(byte[] data, Channel channel)
         {

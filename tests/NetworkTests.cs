@@ -70,6 +70,13 @@ public class NetworkTests
         world.Do("wait 0.3");
         Assert.Contains("box \"Hello from the server.\"", Play.Screen);
         Assert.Contains("texture 1920x1080 alpha 1.00", Play.Screen);
+
+        // The client's own purchase goes to the server as one command, and nothing is bought here.
+        world.Do("look 0 1.6 4", "hold f 1", "click BUY $100");
+        var command = JsonUtility.FromJson<DeviceCommand>(world.Network.ClientManager.Sent.OfType<CommandMessage>().Single().json);
+        Assert.Equal(("buy", 0, 1), (command.action, command.kind, command.sequence));
+        Assert.Equal(2000, MoneyManager.Instance.Money);
+        Assert.Null(world.Slot(0));
     }
 
     [Fact]
