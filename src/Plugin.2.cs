@@ -417,9 +417,10 @@ namespace BoomGoesTheDynamite
             SuperBlastVisual visual = gameObject.AddComponent<SuperBlastVisual>();
             // The diameter never drops below 1, so even a zero radius still shows a visible flash.
             visual.diameter = Mathf.Max(1f, radius * 2f);
-            // The object is destroyed at 1.1 s, after the 0.75 s expansion has finished fading
-            // out.
+            // The object and its material are destroyed at 1.1 s, after the 0.75 s expansion has
+            // finished fading out.
             Object.Destroy(gameObject, 1.1f);
+            Object.Destroy(material, 1.1f);
         }
 
         void Awake()
@@ -434,11 +435,10 @@ namespace BoomGoesTheDynamite
             transform.localScale = Vector3.one * Mathf.Lerp(0.5f, diameter, life);
             if (shell != null)
             {
-                // Reading renderer.material makes a per-instance copy, so fading one blast leaves
-                // the shared material unchanged.
-                Color color = shell.material.color;
+                // Each blast has its own material, so fading it leaves no other blast changed.
+                Color color = shell.sharedMaterial.color;
                 color.a = 0.19f * (1f - life);
-                shell.material.color = color;
+                shell.sharedMaterial.color = color;
             }
         }
     }

@@ -84,6 +84,7 @@ namespace BoomGoesTheDynamite
             if (manager != null)
             {
                 manager.ServerManager.UnregisterBroadcast<CommandMessage>(Receive);
+                manager.ServerManager.OnRemoteConnectionState -= ClientChanged;
                 manager.ClientManager.UnregisterBroadcast<StateMessage>(ReceiveState);
                 manager.ClientManager.UnregisterBroadcast<ReplyMessage>(ReceiveReply);
                 manager.ClientManager.UnregisterBroadcast<NukeFlashMessage>(ReceiveFlash);
@@ -91,6 +92,7 @@ namespace BoomGoesTheDynamite
             manager = InstanceFinder.NetworkManager;
             if (manager == null) return;
             manager.ServerManager.RegisterBroadcast<CommandMessage>(Receive, true);
+            manager.ServerManager.OnRemoteConnectionState += ClientChanged;
             manager.ClientManager.RegisterBroadcast<StateMessage>(ReceiveState);
             manager.ClientManager.RegisterBroadcast<ReplyMessage>(ReceiveReply);
             manager.ClientManager.RegisterBroadcast<NukeFlashMessage>(ReceiveFlash);
@@ -207,10 +209,12 @@ namespace BoomGoesTheDynamite
             vanillaDamage = template.GetExplosionInfo().Damage;
             vanillaRadius = template.GetExplosionInfo().DamageRadius;
             vanillaSoundVolume = template.GetExplosionInfo().ExplosionSoundVol;
-            // All four IDs are checked before anything is added, so a clash stops registration
-            // without a partial set. Update then sets registrationFailed and stops retrying.
+            // All four IDs and collections are checked before anything is added, so a clash stops
+            // registration without a partial set. Update then sets registrationFailed and stops
+            // retrying.
             for (int i = 0; i < 4; i++)
                 if (all.ContainsKey(Ids[i])) throw new Exception($"Item ID {Ids[i]} is occupied by another mod.");
+                else if (manager.GetPrefabObjects<SinglePrefabObjects>(Collections[i], true).GetObjectCount() != 0) throw new Exception($"Prefab collection {Collections[i]} is occupied.");
             var holder = new GameObject("Boom Dynamite prefab storage");
             // The holder starts inactive, so the cloned prefabs never run Awake or Update as live
             // scene objects.
@@ -267,6 +271,9 @@ namespace BoomGoesTheDynamite
             return -1;
         }
 
+        // A client ID that joins or leaves starts its sequence afresh, since the next client may
+        // get it.
+        private void ClientChanged(NetworkConnection connection, RemoteConnectionStateArgs args) => lastSequence.Remove(connection.ClientId);
         private void Receive(NetworkConnection connection, CommandMessage message, Channel channel)
         {
             // Only the server handles commands. Empty payloads and payloads over 2000 characters
@@ -362,12 +369,13 @@ namespace BoomGoesTheDynamite
                 {
                     int kind = cmd.kind; if (kind < 0 || kind >= 4 || Prefabs[kind] == null || !NearMoneyVendor(player)) { Reply(connection, "Stay near a shopkeeper to buy dynamite."); return; }
                     int slot = OpenSlot(player); if (slot < 0) { Reply(connection, "Free an inventory slot first."); return; }
-                    // Money is charged before spawning; the catch below refunds it if any later
-                    // step throws, then rethrows to the outer handler.
+                    // Money is charged before spawning; the catch below refunds it and despawns the
+                    // item if any later step throws, then rethrows to the outer handler.
                     if (!Wallet.Charge(player, Prices[kind])) { Reply(connection, "Not enough money."); return; }
+                    Explosive newItem = null;
                     try
                     {
-                        var newItem = UnityEngine.Object.Instantiate(Prefabs[kind], player.transform.position + Vector3.up, Quaternion.identity, Server.Instance.DynamicObjectsHolder);
+                        newItem = UnityEngine.Object.Instantiate(Prefabs[kind], player.transform.position + Vector3.up, Quaternion.identity, Server.Instance.DynamicObjectsHolder);
                         // The spawned item is loaded from neutral save data, with every multiplier
                         // and the weight at 1.
                         newItem.LoadFromSave(new SavedItem { Exists = true, ItemID = Ids[kind], BettingMultiplier = 1f, Weight = 1f, KillScoreMultiplier = 1f });
@@ -380,7 +388,7 @@ namespace BoomGoesTheDynamite
                         if (!player.Inventory.HasItemInInventory(newItem)) throw new Exception("Inventory rejected the item.");
                         Reply(connection, $"{Names[kind]} purchased for ${Prices[kind]}.");
                     }
-                    catch { Wallet.Credit(player, Prices[kind]); throw; }
+                    catch { Wallet.Credit(player, Prices[kind]); if (newItem != null) InstanceFinder.ServerManager.Despawn(newItem.gameObject); throw; }
                     return;
                 }
                 var itemRef = FindItem(cmd.objectId);
@@ -500,10 +508,9 @@ namespace BoomGoesTheDynamite
             if (!InstanceFinder.IsServerStarted || explosive == null) return;
             // Only the Super Dynamite and the nuke send a detonation effect.
             var kind = Kind(explosive); if (kind != DeviceKind.Nuke && (byte)kind != 0) return;
-            var net = explosive.GetComponent<NetworkObject>();
-            // Each detonation is handled once. Without a NetworkObject, the hash code stands in as
-            // the key.
-            int id = net == null ? explosive.GetHashCode() : net.ObjectId;
+            // Each detonation is handled once, keyed by the explosive's own instance, since a later
+            // explosive may get the object ID of one that is gone.
+            int id = explosive.GetInstanceID();
             if (!detonatedNukes.Add(id)) return;
             var effect = new DetonationEvent
             {

@@ -34,6 +34,7 @@ namespace FishNet.Broadcast
 namespace FishNet.Transporting
 {
     public enum Channel : byte { Reliable, Unreliable }
+    public struct RemoteConnectionStateArgs { }
 }
 
 namespace FishNet.Managing
@@ -65,19 +66,35 @@ namespace FishNet.Managing
         readonly NetworkManager manager;
         readonly List<Delegate> handlers = new();
         readonly List<NetworkConnection> clients = new();
-        int lastObjectId;
         public bool Started { get; private set; }
+        /// <summary>Raised when a remote client joins or leaves.</summary>
+        public event Action<NetworkConnection, RemoteConnectionStateArgs> OnRemoteConnectionState;
         internal ServerManager(NetworkManager manager) => this.manager = manager;
 
         public void StartConnection() => Started = true;
-        public void StopConnection(bool sendDisconnectMessage) => Started = false;
+        public void StopConnection(bool sendDisconnectMessage)
+        {
+            Started = false;
+            foreach (NetworkConnection client in clients.ToArray()) Drop(client);
+        }
 
-        /// <summary>A remote client joining in-process; what it sends reaches this server's handlers.</summary>
+        /// <summary>
+        /// A remote client joining in-process under the lowest free client ID, as a transport hands
+        /// them out again; what it sends reaches this server's handlers.
+        /// </summary>
         public NetworkConnection Connect()
         {
-            var connection = new NetworkConnection(clients.Count + 1, false, this);
+            int id = 1;
+            while (clients.Any(c => c.ClientId == id)) id++;
+            var connection = new NetworkConnection(id, false, this);
             clients.Add(connection);
+            OnRemoteConnectionState?.Invoke(connection, new RemoteConnectionStateArgs());
             return connection;
+        }
+
+        internal void Drop(NetworkConnection connection)
+        {
+            if (clients.Remove(connection)) OnRemoteConnectionState?.Invoke(connection, new RemoteConnectionStateArgs());
         }
 
         public void RegisterBroadcast<T>(Action<NetworkConnection, T, Channel> handler, bool requireAuthentication = true) where T : struct, IBroadcast => handlers.Add(handler);
@@ -108,10 +125,15 @@ namespace FishNet.Managing
         public void Spawn(GameObject go, NetworkConnection ownerConnection = null)
         {
             NetworkObject networkObject = go.GetComponent<NetworkObject>();
-            networkObject.ObjectId = ++lastObjectId;
+            // As in FishNet, the ID of an object that is gone is handed out again.
+            int id = 1;
+            while (UnityEngine.Object.FindObjectsByType<NetworkObject>(FindObjectsInactive.Include).Any(n => n.ObjectId == id)) id++;
+            networkObject.ObjectId = id;
             networkObject.Owner = ownerConnection;
             foreach (NetworkBehaviour behaviour in networkObject.GetComponentsInChildren<NetworkBehaviour>(true)) behaviour.IsServerInitialized = Started;
         }
+
+        public void Despawn(GameObject go) => UnityEngine.Object.Destroy(go);
     }
 
     public sealed class ClientManager
@@ -178,6 +200,8 @@ namespace FishNet.Connection
             IsLocalClient = isLocalClient;
             this.server = server;
         }
+
+        public void Disconnect(bool immediately) => server.Drop(this);
 
         /// <summary>Sent by the client playing this connection.</summary>
         public void Broadcast<T>(T message) where T : struct, IBroadcast => server.Receive<T>(this, Serializer.Write(message), Channel.Reliable);

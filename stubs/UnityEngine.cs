@@ -13,7 +13,10 @@ namespace UnityEngine
     public class Object
     {
         internal bool destroyed;
+        static int lastInstanceId;
+        readonly int instanceId = ++lastInstanceId;
         public virtual string name { get; set; }
+        public int GetInstanceID() => instanceId;
 
         // As in Unity, a destroyed object compares equal to null.
         public static bool operator ==(Object a, Object b) => ReferenceEquals(a, b) || (a is null || a.destroyed) && (b is null || b.destroyed);

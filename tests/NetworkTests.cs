@@ -51,6 +51,13 @@ public class NetworkTests
         Send(stranger, new DeviceCommand { sequence = 3, action = "buy" });
         Assert.Empty(stranger.Received.OfType<ReplyMessage>());
         Assert.Equal(1900, MoneyManager.Instance.Money);
+
+        // A client that joins under a departed client's ID starts its sequence afresh.
+        guest.Disconnect(true);
+        NetworkConnection next = world.Network.ServerManager.Connect();
+        world.AddPlayer("Next", new Vector3(1, 0, 0), next);
+        Send(next, new DeviceCommand { sequence = 1, action = "buy" });
+        Assert.Equal("Super Dynamite purchased for $100.", next.Received.OfType<ReplyMessage>().Single().text);
     }
 
     [Fact]

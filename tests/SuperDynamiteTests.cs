@@ -19,5 +19,11 @@ public class SuperDynamiteTests
         Assert.Equal("(0.00, 0.00, 4.00)", blast.transform.position.ToString());
         world.Do("wait 1.2");
         Assert.Empty(Object.FindObjectsByType<SuperBlastVisual>());
+
+        // The next one gets the spent one's object ID and still shows its blast.
+        world.Do("walk 0 0 0");
+        world.Buy("100");
+        world.Do("press mouse1", "release mouse1", "throw", "walk 0 0 -20", "wait 5");
+        Assert.Single(Object.FindObjectsByType<SuperBlastVisual>());
     }
 }
