@@ -120,8 +120,8 @@ namespace BoomGoesTheDynamite
                 int offset = Value(span, "byteOffset"); int length = Value(span, "byteLength");
                 byte[] data = new byte[length];
                 Buffer.BlockCopy(binary, offset, data, 0, length);
-                Texture2D texture = new(2, 2, TextureFormat.RGBA32, false) { name = "Imported Turret Base Texture", wrapMode = TextureWrapMode.Repeat };
-                if (!ImageConversion.LoadImage(texture, data)) throw new InvalidDataException("Turret base texture could not be decoded.");
+                Texture2D texture = new(2, 2, TextureFormat.RGBA32, false) { name = "Imported Dynamite Texture", wrapMode = TextureWrapMode.Repeat };
+                if (!ImageConversion.LoadImage(texture, data)) throw new InvalidDataException("Dynamite model texture could not be decoded.");
                 mat.mainTexture = texture;
                 // URP Lit reads _BaseMap rather than _MainTex, so both are set.
                 if (mat.HasProperty("_BaseMap")) mat.SetTexture("_BaseMap", texture);

@@ -43,7 +43,7 @@ namespace BoomGoesTheDynamite
         private Item holdItem, nukeTarget, nukePickupTarget;
         private NPC vendor;
         private float statusUntil;
-        private readonly HashSet<int> detonatedNukes = new();
+        private readonly HashSet<int> detonations = new();
         private string currentWorld;
         private readonly Dictionary<int, int> lastSequence = new();
         public void TryRegister() { if (!registrationFailed && Prefabs[0] == null) RegisterPrefabs(); }
@@ -137,13 +137,13 @@ namespace BoomGoesTheDynamite
             if (InstanceFinder.IsServerStarted)
             {
                 var save = SaveManager.CurServerSave?.Name;
-                if (currentWorld != save) { currentWorld = save; detonatedNukes.Clear(); Devices.Clear(); }
+                if (currentWorld != save) { currentWorld = save; detonations.Clear(); Devices.Clear(); }
                 if (Time.unscaledTime >= nextTick) { nextTick = Time.unscaledTime + .15f; ServerTick(); }
                 if (Time.unscaledTime >= nextState) { nextState = Time.unscaledTime + .35f; Broadcast(); }
             }
             else if (currentWorld != null)
             {
-                currentWorld = null; detonatedNukes.Clear(); Devices.Clear();
+                currentWorld = null; detonations.Clear(); Devices.Clear();
             }
         }
 
@@ -511,7 +511,7 @@ namespace BoomGoesTheDynamite
             // Each detonation is handled once, keyed by the explosive's own instance, since a later
             // explosive may get the object ID of one that is gone.
             int id = explosive.GetInstanceID();
-            if (!detonatedNukes.Add(id)) return;
+            if (!detonations.Add(id)) return;
             var effect = new DetonationEvent
             {
                 kind = (byte)kind,
