@@ -246,7 +246,7 @@ namespace BoomGoesTheDynamite
 
         static AudioClip CreateTinnitus()
         {
-            const int rate = 22050, total = 2 * 22050; float[] value = new float[total];
+            const int rate = 22050, total = 2 * rate; float[] value = new float[total];
             for (int i = 0; i < total; i++)
             {
                 float t = (float)i / rate;

@@ -167,10 +167,10 @@ namespace BoomGoesTheDynamite
             // values captured at registration when present. Damage is capped at 1073741823 so the
             // tripled value stays within int range; for example a template damage of 80 becomes
             // 240.
-            int i = (int)kind, damage = kind == 0 ? Math.Min(1073741823, (vanillaDamage > 0 ? vanillaDamage : info.Damage) * 3) : Damage[i];
+            int i = (int)kind, damage = kind == DeviceKind.Super ? Math.Min(1073741823, (vanillaDamage > 0 ? vanillaDamage : info.Damage) * 3) : Damage[i];
             // The other kinds take their fixed radius from the DamageRadius table instead of
             // scaling the template.
-            float radius = kind == 0 ? (vanillaRadius > 0 ? vanillaRadius : info.DamageRadius) * 3 : DamageRadius[i];
+            float radius = kind == DeviceKind.Super ? (vanillaRadius > 0 ? vanillaRadius : info.DamageRadius) * 3 : DamageRadius[i];
             Field(typeof(ExplosionInfo), "_damage").SetValue(info, damage);
             Field(typeof(ExplosionInfo), "damageRadius").SetValue(info, radius);
             // The force radius is kept 10% wider than the damage radius, so a 13-metre blast
@@ -178,14 +178,14 @@ namespace BoomGoesTheDynamite
             Field(typeof(ExplosionInfo), "_forceRadius").SetValue(info, radius * 1.1f);
             if (kind == DeviceKind.Nuke) Field(typeof(ExplosionInfo), "_explosionSoundVol").SetValue(info, Mathf.Max(1, vanillaSoundVolume * 3));
             Field(typeof(Explosive), "_explosionInfo").SetValue(item, info);
-            // The Timer and the default branch both give 5 seconds here; the real time bomb delay
-            // is written later by Arm from the chosen timer.
-            Field(typeof(Explosive), "_forcedExplosionDelay").SetValue(item, kind == DeviceKind.Mine ? .5f : kind == DeviceKind.Timer ? 5 : 5);
+            // Every kind but the mine gets 5 seconds here; the real time bomb delay is written
+            // later by Arm from the chosen timer.
+            Field(typeof(Explosive), "_forcedExplosionDelay").SetValue(item, kind == DeviceKind.Mine ? .5f : 5);
             Field(typeof(Explosive), "_activatedExplosionDelay").SetValue(item, kind == DeviceKind.Mine ? .5f : kind == DeviceKind.Nuke ? 10f : 5);
             // Only the Super Dynamite can be lit by the player; the other kinds are armed only
             // through the server paths in this class.
             Field(typeof(Explosive), "_activatable").SetValue(item, kind == DeviceKind.Super);
-            if ((int)kind == 0) Field(typeof(Explosive), "_fuseLightPercent").SetValue(item, 0f);
+            if (kind == DeviceKind.Super) Field(typeof(Explosive), "_fuseLightPercent").SetValue(item, 0f);
         }
         private static int vanillaDamage;
         private static float vanillaRadius;
@@ -484,7 +484,7 @@ namespace BoomGoesTheDynamite
                     state.timer = Mathf.Clamp(cmd.timer, 5, 20); state.normal = cmd.normal.normalized;
                     state.position = cmd.position + state.normal * .04f;
                     // Server-controlled placement: clients do not run RigidbodySync object logic.
-                    itemRef.RigidbodySync.ServerSetSyncedSimulator(((NetworkBehaviour)Server.Instance).Owner);
+                    itemRef.RigidbodySync.ServerSetSyncedSimulator(Server.Instance.Owner);
                     itemRef.RigidbodySync.TeleportToPosRot(state.position, Quaternion.FromToRotation(Vector3.up, state.normal));
                     itemRef.RigidbodySync.SetKinematic(true);
                     Broadcast();
@@ -507,7 +507,7 @@ namespace BoomGoesTheDynamite
         {
             if (!InstanceFinder.IsServerStarted || explosive == null) return;
             // Only the Super Dynamite and the nuke send a detonation effect.
-            var kind = Kind(explosive); if (kind != DeviceKind.Nuke && (byte)kind != 0) return;
+            var kind = Kind(explosive); if (kind != DeviceKind.Nuke && kind != DeviceKind.Super) return;
             // Each detonation is handled once, keyed by the explosive's own instance, since a later
             // explosive may get the object ID of one that is gone.
             int id = explosive.GetInstanceID();
@@ -695,7 +695,7 @@ namespace BoomGoesTheDynamite
         {
             // Hold state is reset whenever input is blocked, so a stale hold cannot fire later.
             if (player == null || player.BlockInputs || player.Dying.IsDead) { eHolding = false; holdItem = null; return; }
-            var held = player == null ? null : player.Holding.HeldItem;
+            var held = player.Holding.HeldItem;
             if (kb.eKey.wasPressedThisFrame && IsBoom(held) && (Kind(held) == DeviceKind.Timer || Kind(held) == DeviceKind.Mine || Kind(held) == DeviceKind.Nuke)) { holdItem = held; eHolding = true; holdEFired = false; holdEStarted = Time.unscaledTime; }
             // A hold of 0.8 seconds places a timer or mine; it fires once per press. Nukes are
             // excluded and use a tap.

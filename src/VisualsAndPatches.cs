@@ -295,7 +295,7 @@ namespace BoomGoesTheDynamite
             BoxCollider collider = root.gameObject.AddComponent<BoxCollider>();
             collider.center = kind == DeviceKind.Nuke ? new Vector3(0f, 0.43f, 0f)
                 : kind == DeviceKind.Timer ? new Vector3(0f, 0.29f, 0f)
-                : kind == DeviceKind.Mine ? new Vector3(0f, 0.12f, 0f) : new Vector3(0f, 0.12f, 0f);
+                : new Vector3(0f, 0.12f, 0f);
             collider.size = kind == DeviceKind.Nuke ? new Vector3(0.76f, 0.9f, 0.76f)
                 : kind == DeviceKind.Timer ? new Vector3(0.76f, 0.65f, 0.56f)
                 : kind == DeviceKind.Mine ? new Vector3(1.22f, 0.28f, 1.22f) : new Vector3(0.68f, 0.52f, 0.85f);
